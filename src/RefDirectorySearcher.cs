@@ -165,9 +165,9 @@ namespace AdApiCOM
         }
 
         /// <summary>
-        /// Follows an entry's first memberOf value upward. An entry that has no parent group is the
-        /// one recorded, and only once. Recursion stops after 100 levels, which also ends
-        /// membership cycles.
+        /// Records the group, once, and follows each of its memberOf values upward. A group already
+        /// recorded is not followed again, which ends membership cycles; recursion also stops after
+        /// 100 levels.
         /// </summary>
         private bool loadRef(LinkedList<string> list, string dn, int level)
         {
@@ -180,12 +180,13 @@ namespace AdApiCOM
                 if (srx.Count == 1)
                 {
                     DirectoryEntry de = srx[0].GetDirectoryEntry();
+                    if (list.Contains(de.Properties["distinguishedName"][0].ToString()))
+                        return true;
+                    list.AddLast(de.Properties["distinguishedName"][0].ToString());
                     foreach (Object o in de.Properties["memberOf"])
                     {
-                        return loadRef(list, o.ToString(), level + 1);
+                        loadRef(list, o.ToString(), level + 1);
                     }
-                    if (!list.Contains(de.Properties["distinguishedName"][0].ToString()))
-                        list.AddLast(de.Properties["distinguishedName"][0].ToString());
                 }
             }
             finally
