@@ -25,9 +25,6 @@ namespace System.DirectoryServices
         Descending = 1
     }
 
-    /// <summary>
-    /// The same values as Protocols.ReferralChasingOptions.
-    /// </summary>
     public enum ReferralChasingOption
     {
         None = 0,
@@ -144,7 +141,7 @@ namespace System.DirectoryServices
         internal LdapConnection Connect()
         {
             string host = server;
-            int port = 389;
+            int port;
             int colon = server.LastIndexOf(':');
             if (colon > 0 && int.TryParse(server.Substring(colon + 1), out port))
                 host = server.Substring(0, colon);
@@ -170,6 +167,11 @@ namespace System.DirectoryServices
             {
                 connection.Dispose();
                 throw ToComException(e);
+            }
+            catch (COMException)
+            {
+                connection.Dispose();
+                throw;
             }
         }
 
@@ -298,6 +300,11 @@ namespace System.DirectoryServices
         /// </summary>
         public bool PropertyNamesOnly { get; set; }
 
+        /// <summary>
+        /// Kept, but no referral is chased: the only one this domain gives is Samba's reference to
+        /// the configuration partition, which names the DNS domain (ldap://example.com/...), a
+        /// public host that is not this domain controller.
+        /// </summary>
         public ReferralChasingOption ReferralChasing { get; set; }
 
         /// <summary>
@@ -318,7 +325,7 @@ namespace System.DirectoryServices
             List<SearchResult> results = new List<SearchResult>();
             using (LdapConnection connection = root.Connect())
             {
-                connection.SessionOptions.ReferralChasing = (ReferralChasingOptions)ReferralChasing;
+                connection.SessionOptions.ReferralChasing = ReferralChasingOptions.None;
                 SearchRequest request = new SearchRequest(root.Dn, Filter, (Ldap.SearchScope)SearchScope, null);
                 request.TypesOnly = PropertyNamesOnly;
                 request.SizeLimit = SizeLimit;
