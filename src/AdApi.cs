@@ -134,8 +134,12 @@ namespace AdApiCOM
             search.PropertyNamesOnly = true;
             search.ReferralChasing = ReferralChasingOption.All;
             search.Sort = new SortOption("name", SortDirection.Ascending);
-            SearchResultCollection results = search.FindAll();
-            return results;
+            using (search.SearchRoot)
+            using (search)
+            {
+                SearchResultCollection results = search.FindAll();
+                return results;
+            }
         }
 
         public string findResultsXml(String queryString)
@@ -172,8 +176,12 @@ namespace AdApiCOM
             // A nonzero page size makes the search page through results instead of stopping at the
             // server's size limit.
             search.PageSize = 500;
-            ICollection<DirectoryEntry> col = search.FindAll();
-            return col;
+            using (directoryEntry)
+            using (search)
+            {
+                ICollection<DirectoryEntry> col = search.FindAll();
+                return col;
+            }
         }
 
         /// <summary>

@@ -24,10 +24,10 @@ namespace AdApiCOM
             get
             {
                 // The uint cast stops a negative LowPart from sign-extending over the high word.
-                // For example, HighPart 1 and LowPart 0xFFFFFFFF give 0x1FFFFFFFF. The result is
-                // used as raw ticks.
+                // For example, HighPart 1 and LowPart 0xFFFFFFFF give 0x1FFFFFFFF. The result is a
+                // file time (100-nanosecond intervals since 1601), shown as local time.
                 long ldap = (uint)thisval.LowPart | (long)thisval.HighPart << 32;
-                DateTime d = new DateTime(ldap);
+                DateTime d = DateTime.FromFileTime(ldap);
                 return d;
             }
         }

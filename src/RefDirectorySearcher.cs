@@ -222,7 +222,7 @@ namespace AdApiCOM
 
         public void Dispose()
         {
-            
+            ds.Dispose();
         }
     }
 }

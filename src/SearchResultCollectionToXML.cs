@@ -48,7 +48,10 @@ namespace AdApiCOM
                         {
                             foreach (SearchResult sr in src)
                             {
-                                appendDE(xtw, sr.GetDirectoryEntry());
+                                using (DirectoryEntry de = sr.GetDirectoryEntry())
+                                {
+                                    appendDE(xtw, de);
+                                }
                             }
                         }
                     }

@@ -49,9 +49,10 @@ namespace System.DirectoryServices
     /// <summary>
     /// One directory object, named by an ADSI path: "LDAP://host/DN", serverless "LDAP://DN", or
     /// "" and null for the default naming context of the default server. Without a user name it
-    /// binds anonymously; with one, a simple bind with the name as given.
+    /// binds anonymously; with one, a simple bind with the name as given. Each read opens and closes
+    /// its own connection, so Dispose has none left to release.
     /// </summary>
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         string server;
         string dn;
@@ -208,6 +209,10 @@ namespace System.DirectoryServices
             }
             return new COMException(e.Message, unchecked((int)hresult));
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
@@ -277,7 +282,10 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectorySearcher
+    /// <summary>
+    /// FindAll opens and closes its own connection, so Dispose has none left to release.
+    /// </summary>
+    public class DirectorySearcher : IDisposable
     {
         public DirectorySearcher()
         {
@@ -351,6 +359,10 @@ namespace System.DirectoryServices
                 }
             }
             return new SearchResultCollection(results);
+        }
+
+        public void Dispose()
+        {
         }
     }
 
