@@ -137,8 +137,7 @@ namespace AdApiCOM
             using (search.SearchRoot)
             using (search)
             {
-                SearchResultCollection results = search.FindAll();
-                return results;
+                return search.FindAll();
             }
         }
 
@@ -179,8 +178,7 @@ namespace AdApiCOM
             using (directoryEntry)
             using (search)
             {
-                ICollection<DirectoryEntry> col = search.FindAll();
-                return col;
+                return search.FindAll();
             }
         }
 
@@ -273,8 +271,7 @@ namespace AdApiCOM
                 {
                     // Must be read right after LogonUser so no other call overwrites the last
                     // error.
-                    int ret = Marshal.GetLastWin32Error();
-                    throw new System.ComponentModel.Win32Exception(ret);
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
                 }
 
                 return new AdResult(1, "Authentication successfull");

@@ -34,13 +34,12 @@ namespace AdApiCOM
         /// </summary>
         public override string convertValue(object o)
         {
-            bool ret = o.GetType() == typeof(byte[]);
-            if (ret)
+            if (o.GetType() == typeof(byte[]))
             {
                 byte[] val = (byte[])o;
                 if (val.Length == 16)
                 {
-                    ADObjectGuid g = new ADObjectGuid((byte[])o);
+                    ADObjectGuid g = new ADObjectGuid(val);
                     try
                     {
                         return g.Guid.ToString();
@@ -69,7 +68,7 @@ namespace AdApiCOM
                 {
                     return dt.Value != null ? dt.DateValue.ToString() : "";
                 }
-                catch (ArgumentOutOfRangeException ex)
+                catch (ArgumentOutOfRangeException)
                 {
                     return o.ToString();
                 }

@@ -27,8 +27,7 @@ namespace AdApiCOM
                 // For example, HighPart 1 and LowPart 0xFFFFFFFF give 0x1FFFFFFFF. The result is a
                 // file time (100-nanosecond intervals since 1601), shown as local time.
                 long ldap = (uint)thisval.LowPart | (long)thisval.HighPart << 32;
-                DateTime d = DateTime.FromFileTime(ldap);
-                return d;
+                return DateTime.FromFileTime(ldap);
             }
         }
     }

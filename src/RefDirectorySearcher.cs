@@ -125,14 +125,13 @@ namespace AdApiCOM
                     }
 
                     LinkedList<string> fixlist = new LinkedList<string>();
-                    bool okay = false;
 
                     // Failures while expanding are swallowed, so FindAll still returns whatever
                     // was collected.
                     try
                     {
                         foreach (string dn in preCheckRefList)
-                            okay = loadRef(fixlist, dn, 0);
+                            loadRef(fixlist, dn, 0);
                         srx.Dispose();
                     }
                     catch (Exception)
