@@ -260,13 +260,13 @@ namespace AdApiCOM
         public IAdResult isAuthenticated(String userName, String password, String domain)
         {
 
-            IntPtr _tokenHandle = new IntPtr(0);
+            IntPtr tokenHandle = IntPtr.Zero;
             const int LOGON32_PROVIDER_DEFAULT = 0;
             const int LOGON32_LOGON_INTERACTIVE = 2;
             try
             {
 
-                bool returnValue = LogonUser(userName, domain, password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out _tokenHandle);
+                bool returnValue = LogonUser(userName, domain, password, LOGON32_LOGON_INTERACTIVE, LOGON32_PROVIDER_DEFAULT, out tokenHandle);
                 if (!returnValue)
                 {
                     // Must be read right after LogonUser so no other call overwrites the last
@@ -306,8 +306,8 @@ namespace AdApiCOM
             finally
             {
                 // The handle stays zero when logon fails, so only a real token is closed.
-                if (_tokenHandle != IntPtr.Zero)
-                    CloseHandle(_tokenHandle);
+                if (tokenHandle != IntPtr.Zero)
+                    CloseHandle(tokenHandle);
             }
 
 
