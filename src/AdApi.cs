@@ -105,16 +105,16 @@ namespace AdApiCOM
         /// Appends one entry to a fixed file on the C: drive. Any I/O failure propagates to the
         /// caller, including from the constructor and the event handlers.
         /// </summary>
-        public static void Log(object sender, string e, string s)
+        public static void Log(object sender, string eventName, string message)
         {
             using (StreamWriter sw = new StreamWriter(@"C:\AdApiException.txt", true))
             {
                 sw.Write("--------------------------------------------------------\r\n");
                 sw.Write(DateTime.Now);
                 sw.Write(": ");
-                sw.Write(e);
+                sw.Write(eventName);
                 sw.Write('\n');
-                sw.Write(s);
+                sw.Write(message);
                 sw.Write("\r\n");
                 sw.Close();
             }

@@ -75,7 +75,7 @@ namespace AdApiCOM
         /// </summary>
         public static AdProperty AD_USER_MEMBEROF = new AdProperty(AdObject.AD_USER, "memberOf", new AdStringConverter(), true);
         public static AdProperty AD_USER_SAMACCOUNTNAME = new AdProperty(AdObject.AD_USER, "sAMAccountName", new AdStringConverter());
-        public static AdProperty AD_USER_ACCOUNTDISABLED = new AdProperty(AdObject.AD_USER, "userAccountControl", new ADUACConverter());
+        public static AdProperty AD_USER_ACCOUNT_CONTROL = new AdProperty(AdObject.AD_USER, "userAccountControl", new ADUACConverter());
         /// <summary>
         /// telephoneNumber is also flagged as a list, so every value gets its own element.
         /// </summary>

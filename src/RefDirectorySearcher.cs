@@ -124,21 +124,21 @@ namespace AdApiCOM
                         }
                     }
 
-                    LinkedList<string> fixlist = new LinkedList<string>();
+                    LinkedList<string> resolvedRefList = new LinkedList<string>();
 
                     // Failures while expanding are swallowed, so FindAll still returns whatever
                     // was collected.
                     try
                     {
                         foreach (string dn in preCheckRefList)
-                            loadRef(fixlist, dn, 0);
+                            loadRef(resolvedRefList, dn, 0);
                         srx.Dispose();
                     }
                     catch (Exception)
                     {
                     }
 
-                    foreach (string dn in fixlist)
+                    foreach (string dn in resolvedRefList)
                     {
                         try
                         {

@@ -142,7 +142,7 @@ namespace AdApiCOM
                 AdProperty.AD_USER_MEMBEROF,
                 AdProperty.AD_USER_DISP_NAME,
                 AdProperty.AD_USER_SAMACCOUNTNAME,
-                AdProperty.AD_USER_ACCOUNTDISABLED,
+                AdProperty.AD_USER_ACCOUNT_CONTROL,
                 AdProperty.AD_GROUP_CN,
                 AdProperty.AD_GROUP_DESCRIPTION,
                 AdProperty.AD_GROUP_MEMBEROF,
