@@ -168,10 +168,10 @@ namespace AdApiCOM
         /// recorded is not followed again, which ends membership cycles; recursion also stops after
         /// 100 levels.
         /// </summary>
-        private bool loadRef(LinkedList<string> list, string dn, int level)
+        private void loadRef(LinkedList<string> list, string dn, int level)
         {
             if (level > 100)
-                return false;
+                return;
             SearchResultCollection srx = null;
             try
             {
@@ -180,7 +180,7 @@ namespace AdApiCOM
                 {
                     DirectoryEntry de = srx[0].GetDirectoryEntry();
                     if (list.Contains(de.Properties["distinguishedName"][0].ToString()))
-                        return true;
+                        return;
                     list.AddLast(de.Properties["distinguishedName"][0].ToString());
                     foreach (Object o in de.Properties["memberOf"])
                     {
@@ -193,7 +193,6 @@ namespace AdApiCOM
                 if (srx != null)
                     srx.Dispose();
             }
-            return true;
         }
 
         /// <summary>
